@@ -8,8 +8,9 @@ namespace KNmNcdisBD.Tests
     public class Server : IDisposable
     {
         public const string BaseAddress = "net.tcp://localhost:18523", ServiceName = "KNmNcdisWCF";
-        private ServiceHost host = AppServer.Program.Start(BaseAddress + "/" + ServiceName);
+        private ServiceHost host;
 
+        public Server() { Start(); }
         public void Stop() => host.Abort();
         public void Start() => host = AppServer.Program.Start(BaseAddress + "/" + ServiceName);
         public void Restart() { Stop(); Start(); }
