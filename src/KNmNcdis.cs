@@ -17,7 +17,8 @@ namespace KNmNcdisBD{
     	#region Constructores y Destructores
 
     	/// <summary>
-    	/// Replaced by each Set_Appserver call, including the reconnects done by InicializaServer.
+    	/// Replaced by each Set_Appserver call, including the reconnects done by InicializaServer;
+    	/// the channel it replaces is aborted.
     	/// </summary>
     	private ServiceReference.IBridgeService com = null;
     	/// <summary>
@@ -63,6 +64,8 @@ namespace KNmNcdisBD{
             g_valueA = valueA;
             g_valueB = valueB;
 
+            if (com != null)
+                ((System.ServiceModel.ICommunicationObject)com).Abort();
             //Utilizando biblioteca KactusDiscovery
             com = new ServiceWrapper<ServiceReference.IBridgeService>(valueA,valueB).Channel;
         }
@@ -77,8 +80,9 @@ namespace KNmNcdisBD{
         #region Metodos que sobreescriben la biblioteca MIDAS de Datasnap.
 
         /// <summary>
-        /// On a communication or timeout error this reconnects and retries once; any error from the
-        /// retry goes back to COM unwrapped.
+        /// On a communication error this reconnects and retries once; any error from the retry goes
+        /// back to COM unwrapped. On a timeout it reconnects but does not resend, as the server may
+        /// already have applied the delta.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -104,8 +108,7 @@ namespace KNmNcdisBD{
             catch (System.TimeoutException ex) //Indica que el servidor se ha caido
             {
                 InicializaServer();
-                var ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return (ret == null ? DBNull.Value : ret);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -530,8 +533,9 @@ namespace KNmNcdisBD{
         }
 
         /// <summary>
-        /// Only this method and the read and apply calls reconnect and retry; the other Delphi
-        /// calls report the fixed inactivity message.
+        /// Only this method and the read and apply calls reconnect and retry after a communication
+        /// error; after a timeout this method reconnects but does not run the statement again. The
+        /// other Delphi calls report the fixed inactivity message.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -561,11 +565,7 @@ namespace KNmNcdisBD{
             catch (System.TimeoutException ex)
             {
                 InicializaServer();
-                object[] params_in = (object[])pDataIN;
-                object[] pDataOUTAux;
-                int iRet = com.EjecutarSQL(params_in, out pDataOUTAux, out pStError);
-                pDataOUT = pDataOUTAux;
-                return iRet;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

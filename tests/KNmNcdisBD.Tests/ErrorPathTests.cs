@@ -1,5 +1,9 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
+using AppServer;
 using Xunit;
 
 namespace KNmNcdisBD.Tests
@@ -37,9 +41,35 @@ namespace KNmNcdisBD.Tests
                 Assert.Equal("delta", client.AS_GetRecords("Reconnect", 1, out int recs, 0, "", ref parameters, ref owner));
                 client.Generic(DBNull.Value, out object data);
                 Assert.Equal("ana", ((object[])data)[0]);
-                server.Restart();
-                Assert.Equal(0, client.EjecutarSQL(new object[] { "select 1" }, out data, out string error));
             }
+        }
+
+        [Fact]
+        public void ReplyTimeout_Reconnects_WithoutSendingTheUpdateAgain()
+        {
+            using (var client = Server.Connect("ana"))
+            {
+                object owner = null;
+                SlowReply(client, () => client.AS_ApplyUpdates("Once", "delta", 0, out int errors, ref owner));
+                SlowReply(client, () => client.EjecutarSQL(new object[] { "update once" }, out object data, out string error));
+                Assert.Equal(0, client.EjecutarSQL(new object[] { "select 1" }, out object result, out string text));
+                Assert.Single(BridgeService.Calls, line => line.StartsWith("AS_ApplyUpdates(\"Once\""));
+                Assert.Single(BridgeService.Calls, line => line == "EjecutarSQL([\"update once\"])");
+            }
+        }
+
+        /// <summary>Holds the server's call log past a one-second client timeout, so the server
+        /// carries out the call after the client has given up on its reply.</summary>
+        private static void SlowReply(KNmNcdis client, Action call)
+        {
+            var channel = (IContextChannel)typeof(KNmNcdis).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+            channel.OperationTimeout = TimeSpan.FromSeconds(1);
+            var held = new ManualResetEvent(false);
+            var holder = new Thread(() => { lock (BridgeService.Calls) { held.Set(); Thread.Sleep(1500); } });
+            holder.Start();
+            held.WaitOne();
+            Assert.Throws<COMException>(call);
+            holder.Join();
         }
 
         [Fact]
