@@ -30,8 +30,8 @@ namespace KNmNcdisBD{
         /// <summary>
         /// Connection arguments kept so InicializaServer can rebuild the channel after a drop.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_baseAddress;
+        private string g_serviceName;
         
         // Se mantiene el mensaje en constante para que pueda ser accedido en cada llamado.
         private const string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
@@ -49,7 +49,7 @@ namespace KNmNcdisBD{
         private void InicializaServer()
         {
             // Must come before ProgramLogin, which uses the new channel held in com.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_baseAddress, g_serviceName);
             // A login that fails with a communication or timeout error returns 0, so the reconnect
             // does not throw, and the retried call then meets the same failure.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -59,15 +59,15 @@ namespace KNmNcdisBD{
         /// <summary>
         /// Saves the arguments before building the channel so a later reconnect can reuse them.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string baseAddress, string serviceName)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_baseAddress = baseAddress;
+            g_serviceName = serviceName;
 
             if (com != null)
                 ((System.ServiceModel.ICommunicationObject)com).Abort();
             //Utilizando biblioteca KactusDiscovery
-            com = new ServiceWrapper<ServiceReference.IBridgeService>(valueA,valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IBridgeService>(baseAddress,serviceName).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
