@@ -135,7 +135,7 @@ namespace KNmNcdisBD{
                 Params = "";
             }
             object[] paramsIN;
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 paramsIN = (object[])Params;
             }
@@ -333,9 +333,8 @@ namespace KNmNcdisBD{
                 // Stored before the cast and the call, so even a failed login replaces the payload
                 // used by later reconnects.
                 g_data_in = p_data_in;
-                object[] pDataIN =(object[])p_data_in;
                 object[] pDataOUT;
-                int retorno = com.ProgramLogin(pDataIN, out pDataOUT, out p_txtError);
+                int retorno = com.ProgramLogin((object[])p_data_in, out pDataOUT, out p_txtError);
                 p_data_out = pDataOUT;
                 return retorno;
             }
@@ -364,21 +363,21 @@ namespace KNmNcdisBD{
         
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] params_inIn;
+            object[] paramsIN;
 
             // DBNull is sent as a single empty-string element; anything else must be an object[].
             if (pDataIN is DBNull)
             {
-                params_inIn = new object[] { "" };
+                paramsIN = new object[] { "" };
             }
             else
             {
-                params_inIn = (object[])pDataIN;
+                paramsIN = (object[])pDataIN;
             }
             try
             {
                 object[] pDataOUTAux;
-                int retorno = com.Generic(params_inIn, out pDataOUTAux);
+                int retorno = com.Generic(paramsIN, out pDataOUTAux);
                 pDataOUT = pDataOUTAux;
                 return retorno;
             }
@@ -455,9 +454,8 @@ namespace KNmNcdisBD{
         {
             try
             {
-                object[] params_inIn =(object[])pArrPrograma;
                 object[] pDataOUTAux;
-                com.BuscarPathProgramaArreglo(params_inIn, pStParams, pStTipUsua, pStCodUsua, out pDataOUTAux);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUTAux);
                 pDataOUT = pDataOUTAux;
             }
 
@@ -483,9 +481,7 @@ namespace KNmNcdisBD{
         {
             try
             {
-                object[] params_inIn = (object[])pDataIN;
-                int iRegRMT = com.GenerarRMT(params_inIn);
-                return iRegRMT;
+                return com.GenerarRMT((object[])pDataIN);
             }
 
             catch (System.ServiceModel.FaultException ex)
@@ -510,8 +506,7 @@ namespace KNmNcdisBD{
         {
             try
             {
-                object[] params_inIn = (object[])pDataIN;
-                com.AsignaEmpresa(params_inIn);
+                com.AsignaEmpresa((object[])pDataIN);
             }
 
             catch (System.ServiceModel.FaultException ex)
@@ -541,9 +536,8 @@ namespace KNmNcdisBD{
         {
             try
             {
-                object[] params_in = (object[])pDataIN;
                 object[] pDataOUTAux;
-                int iRet = com.EjecutarSQL(params_in, out pDataOUTAux, out pStError);
+                int iRet = com.EjecutarSQL((object[])pDataIN, out pDataOUTAux, out pStError);
                 pDataOUT = pDataOUTAux;
                 return iRet;
             }
@@ -554,11 +548,8 @@ namespace KNmNcdisBD{
             catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
             {
                 InicializaServer();
-                // The cast is repeated because the variable from the try block is out of scope
-                // here.
-                object[] params_in = (object[])pDataIN;
                 object[] pDataOUTAux;
-                int iRet = com.EjecutarSQL(params_in, out pDataOUTAux, out pStError);
+                int iRet = com.EjecutarSQL((object[])pDataIN, out pDataOUTAux, out pStError);
                 pDataOUT = pDataOUTAux;
                 return iRet;
             }
