@@ -99,7 +99,7 @@ namespace KNmNcdisBD{
                 // type name.
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
+            catch (System.ServiceModel.CommunicationException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 var ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -156,14 +156,14 @@ namespace KNmNcdisBD{
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
+            catch (System.ServiceModel.CommunicationException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 var ret =  com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsIN, ref OwnerData);
                 Params = "";
                 return ret;
             }
-            catch (System.TimeoutException ex) //Indica que el servidor se ha caido
+            catch (System.TimeoutException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 var ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsIN, ref OwnerData);
@@ -201,7 +201,7 @@ namespace KNmNcdisBD{
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
+            catch (System.ServiceModel.CommunicationException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, paramsIN);
@@ -228,7 +228,7 @@ namespace KNmNcdisBD{
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
+            catch (System.ServiceModel.CommunicationException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -253,7 +253,7 @@ namespace KNmNcdisBD{
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
+            catch (System.ServiceModel.CommunicationException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -278,7 +278,7 @@ namespace KNmNcdisBD{
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
+            catch (System.ServiceModel.CommunicationException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -545,7 +545,7 @@ namespace KNmNcdisBD{
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException ex) //Indica que el servidor se ha caido
+            catch (System.ServiceModel.CommunicationException) //Indica que el servidor se ha caido
             {
                 InicializaServer();
                 object[] pDataOUTAux;
