@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.ServiceModel;
 
 namespace KNmNcdisBD{
 	
@@ -7,7 +6,7 @@ namespace KNmNcdisBD{
 	/// COM-visible interface for the calls made directly by the Delphi client; it lists none of the
 	/// AS_ provider methods.
 	/// </summary>
-	[ComVisibleAttribute(true), 
+	[ComVisible(true), 
 	Guid("883CB958-11A9-4051-87F7-F4447FB36C76")]
 	public interface IKNmNcdis{
 		
